@@ -1,0 +1,10 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+
+namespace QuasaVex;
+
+/// <summary>
+/// The default route that the machine had before the tunnel came up.
+/// </summary>
+internal readonly record struct DefaultRoute(IPAddress Gateway, uint InterfaceIndex, IPAddress LocalAddress, int Metric);
