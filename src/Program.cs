@@ -60,7 +60,7 @@ internal static class Program
                             (server.PingMs is { } ping ? ping + " мс" : "не ответил"));
                     }
                     break;
-                default:
+                case "connect":
                     await Connect(await api.Login(args[1], args[2]), args[2], api);
                     break;
             }
