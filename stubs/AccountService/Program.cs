@@ -13,6 +13,7 @@ var servers = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "servers.j
 var pending = new ConcurrentDictionary<string, (string Code, string Password)>(StringComparer.OrdinalIgnoreCase);
 var accounts = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 var tokens = new ConcurrentDictionary<string, string>();
+var gate = new object();
 
 app.MapPost("/v1/app/register", (Form form) =>
 {
@@ -33,8 +34,10 @@ app.MapPost("/v1/app/confirm", (Form form) =>
     if (form.Email is null || !pending.TryGetValue(form.Email, out var wait) ||
         wait.Code != form.Code || wait.Password != form.Password)
         return Refuse(400, "неверный код или пароль");
+    // ocpasswd fails when another run holds the password file, so confirms add users one at a time.
     if (passwd is not null)
-        AddToGateway(passwd, form.Email.Split('@')[0], wait.Password);
+        lock (gate)
+            AddToGateway(passwd, Username(form.Email), wait.Password);
     accounts[form.Email] = wait.Password;
     pending.TryRemove(form.Email, out _);
     return Issue(form.Email);
@@ -56,8 +59,11 @@ IResult Issue(string email)
 {
     var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
     tokens[token] = email;
-    return Results.Json(new { token, email, username = email.Split('@')[0] });
+    return Results.Json(new { token, email, username = Username(email) });
 }
+
+// The gateway's user name and the session's are the same: the part of the email before '@'.
+static string Username(string email) => email.Split('@')[0];
 
 static IResult Refuse(int status, string error) => Results.Json(new { error }, statusCode: status);
 
