@@ -17,7 +17,11 @@ public sealed class GatewayTests
         using var connection = CstpConnection.Open("localhost", session.Username, "gate1", null);
         var config = connection.Config;
         connection.Send(3);
-        var (type, _) = connection.Read();
+        // The gateway may push other frames first (its new tun device's own packets); the program
+        // skips them too.
+        var type = connection.Read().type;
+        for (var skipped = 0; type != 4 && skipped < 20; skipped++)
+            type = connection.Read().type;
 
         Assert.Equal([10, 10, 0], IPAddress.Parse(config.Address).GetAddressBytes()[..3]);
         Assert.Equal(24, config.Prefix);
