@@ -197,7 +197,7 @@ public sealed class CstpConnection : IDisposable
                 if (parts.Length != 2 || parts[0].Contains(':'))
                     continue;
                 if (!int.TryParse(parts[1], out var prefix))
-                    prefix = PrefixOf(parts[1]);
+                    prefix = PrefixOf(parts[1], 0);
                 if (prefix < 1 || prefix > 32 || !IPAddress.TryParse(parts[0], out var address) ||
                     address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                     continue;
@@ -206,16 +206,16 @@ public sealed class CstpConnection : IDisposable
         return result;
     }
 
-    internal static int PrefixOf(string mask)
+    internal static int PrefixOf(string mask, int fallback = 24)
     {
         var parts = mask.Split('.');
         if (parts.Length != 4)
-            return 24;
+            return fallback;
         var result = 0;
         foreach (var part in parts)
         {
             if (!int.TryParse(part, out var value) || value < 0 || value > 255)
-                return 24;
+                return fallback;
             result += BitOperations.PopCount((uint)value);
         }
         return Math.Clamp(result, 0, 32);
@@ -258,7 +258,7 @@ public sealed class CstpConnection : IDisposable
 
     /// <summary>
     /// Reads one HTTP response; the body comes from Content-Length when positive, otherwise chunked
-    /// encoding, otherwise it is empty.
+    /// encoding, otherwise it is empty, which only allowEmpty accepts.
     /// </summary>
     private static HttpReply ReadReply(BytePipe pipe, bool allowEmpty)
     {
@@ -284,7 +284,7 @@ public sealed class CstpConnection : IDisposable
         var length = int.TryParse(First(headers, "content-length"), out var value) ? value : 0;
         var chunked = (headers.GetValueOrDefault("transfer-encoding") ?? []).Any(item => item.Contains("chunked", StringComparison.OrdinalIgnoreCase));
         var body = length > 0 ? Encoding.UTF8.GetString(pipe.ReadExact(length)) :
-            chunked ? ReadChunks(pipe) : (allowEmpty ? "" : "");
+            chunked ? ReadChunks(pipe) : (allowEmpty ? "" : throw new IOException("пустой ответ сервера"));
         return new HttpReply(status, headers, body);
     }
 

@@ -298,7 +298,7 @@ public sealed class ApiClient
         {
             return null;
         }
-        catch (Exception)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return null;
         }

@@ -52,7 +52,7 @@ public sealed class ExcludeTests
         var excludes = CstpConnection.ParseExcludes(
             ["10.0.0.0/8, 198.51.100.0/255.255.255.0", "fd00::/64 1.2.3.4 300.1.1.1/24 192.0.2.0/0 192.0.2.0/x"]);
 
-        Assert.Equal([("10.0.0.0", 8), ("198.51.100.0", 24), ("192.0.2.0", 24)], excludes);
+        Assert.Equal([("10.0.0.0", 8), ("198.51.100.0", 24)], excludes);
     }
 
     [Fact]
