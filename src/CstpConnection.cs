@@ -199,7 +199,7 @@ public sealed class CstpConnection : IDisposable
                 if (!int.TryParse(parts[1], out var prefix))
                     prefix = PrefixOf(parts[1], 0);
                 if (prefix < 1 || prefix > 32 || !IPAddress.TryParse(parts[0], out var address) ||
-                    address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+                    address.AddressFamily != AddressFamily.InterNetwork)
                     continue;
                 result.Add((parts[0], prefix));
             }
