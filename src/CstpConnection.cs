@@ -19,7 +19,7 @@ public sealed class CstpConnection : IDisposable
     /// <summary>
     /// Serializes Send so frames from different threads never interleave on the shared SslStream.
     /// </summary>
-    private readonly object _write = new();
+    private readonly object _writeLock = new();
 
     private CstpConnection(TcpClient tcp, SslStream ssl, TunnelConfig config)
     {
@@ -90,15 +90,15 @@ public sealed class CstpConnection : IDisposable
                     complete = true;
                     break;
                 }
-                var ask = reply.Body.Contains("name=\"username\"", StringComparison.OrdinalIgnoreCase) ||
-                          reply.Body.Contains("name='username'", StringComparison.OrdinalIgnoreCase);
-                var password2 = reply.Body.Contains("name=\"password\"", StringComparison.OrdinalIgnoreCase) ||
-                                reply.Body.Contains("name='password'", StringComparison.OrdinalIgnoreCase);
+                var asksUsername = reply.Body.Contains("name=\"username\"", StringComparison.OrdinalIgnoreCase) ||
+                                   reply.Body.Contains("name='username'", StringComparison.OrdinalIgnoreCase);
+                var asksPassword = reply.Body.Contains("name=\"password\"", StringComparison.OrdinalIgnoreCase) ||
+                                   reply.Body.Contains("name='password'", StringComparison.OrdinalIgnoreCase);
                 // Neither a completion marker nor a form: stop asking and judge success by whether
                 // any cookie was set.
-                if (!ask && !password2)
+                if (!asksUsername && !asksPassword)
                     break;
-                body = ReplyXml(ask ? username : null, password2 ? password : null);
+                body = ReplyXml(asksUsername ? username : null, asksPassword ? password : null);
             }
             // With no completion seen, any cookie at all counts as a login that went through.
             if (!complete && cookies.Count == 0)
@@ -117,7 +117,7 @@ public sealed class CstpConnection : IDisposable
     {
         payload ??= Array.Empty<byte>();
         var frame = EncodeFrame(type, payload);
-        lock (_write)
+        lock (_writeLock)
         {
             _ssl.Write(frame);
             _ssl.Flush();

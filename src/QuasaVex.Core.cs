@@ -151,12 +151,12 @@ public sealed class ApiClient
         CancellationToken cancel)
     {
         Exception? last = null;
-        foreach (var basis in _bases)
+        foreach (var baseUrl in _bases)
         {
             try
             {
                 return await SendOne(
-                    basis,
+                    baseUrl,
                     method,
                     path,
                     payload,
@@ -184,7 +184,7 @@ public sealed class ApiClient
     }
 
     private static async Task<JsonDocument> SendOne(
-        string basis,
+        string baseUrl,
         HttpMethod method,
         string path,
         object? payload,
@@ -203,7 +203,7 @@ public sealed class ApiClient
         };
         using var request = new HttpRequestMessage(
             method,
-            basis.TrimEnd('/') + path);
+            baseUrl.TrimEnd('/') + path);
         request.Headers.TryAddWithoutValidation("Accept", "application/json");
         request.Headers.TryAddWithoutValidation(
             "User-Agent",
