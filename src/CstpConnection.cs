@@ -225,8 +225,7 @@ public sealed class CstpConnection : IDisposable
     {
         var request = "CONNECT /CSCOSSLC/tunnel HTTP/1.1\r\nHost: " + host + "\r\nUser-Agent: AnyConnect Windows 5.1.0.0\r\nCookie: " +
             string.Join("; ", cookies) + "\r\nX-CSTP-Version: 1\r\nX-CSTP-Hostname: windows\r\nX-CSTP-MTU: 1280\r\nX-CSTP-Base-MTU: 1280\r\nX-CSTP-Address-Type: IPv4\r\nX-CSTP-Full-IPv6-Capability: false\r\nConnection: close\r\n\r\n";
-        var bytes = Encoding.Latin1.GetBytes(request);
-        ssl.Write(bytes);
+        ssl.Write(Encoding.Latin1.GetBytes(request));
         ssl.Flush();
         // The CONNECT reply usually has no body, so an empty body is accepted.
         var reply = ReadReply(pipe, allowEmpty: true);
